@@ -70,6 +70,14 @@ namespace galvovia
 		private int FormHeight = 290;
 		private bool result;
 
+		// Under Mono each change of ShowInTaskbar re-creates the window, which then comes back
+		// without its controls; there the taskbar setting is left alone.
+		private new bool ShowInTaskbar
+		{
+			get { return base.ShowInTaskbar; }
+			set { if (Type.GetType("Mono.Runtime") == null) base.ShowInTaskbar = value; }
+		}
+
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing && components != null) components.Dispose();
@@ -768,7 +776,7 @@ namespace galvovia
 		/// </summary>
 		private void setTray()
 		{
-			iStatus.ForeColor = System.Drawing.Color.FromArgb(0xCC0000);
+			iStatus.ForeColor = System.Drawing.Color.FromArgb(255, System.Drawing.Color.FromArgb(0xCC0000));
 			string Msg = string.Empty;
 			bool cntHTML = false;
 			if(fsok)
