@@ -10,6 +10,7 @@ namespace galvovia
 		public string pass = String.Empty;
 		public bool sound;
 		public bool warn;
+		public string url = cmn.vaSite;
 
 		public void readCfg()
 		{
@@ -26,6 +27,8 @@ namespace galvovia
 					sound = true;
 				else if (l.StartsWith("warn: on"))
 					warn = true;
+				else if (l.StartsWith("url:"))
+					url = l.Substring(4).Trim();
 			}
 		}
 
@@ -41,6 +44,7 @@ namespace galvovia
 				txt += "warn: on" + nl;
 			else
 				txt += "warn: off" + nl;
+			txt += "url: " + url + nl;
 			File.WriteAllText(cfg, txt);
 		}
 	}

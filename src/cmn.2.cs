@@ -228,11 +228,11 @@ namespace galvovia
                         continue;
                     }
 
-                    if (!IsUnder(rs, rs + "\\" + s))
+                    if (!IsUnder(rs, Path.Combine(rs, s)))
                         continue;
 
                     bool download = false;
-                    if (!File.Exists(rs + "\\" + s))
+                    if (!File.Exists(Path.Combine(rs, s)))
                     {
                         download = true;
                     }
@@ -241,7 +241,7 @@ namespace galvovia
                         try
                         {
                             res = (HttpWebResponse)WebRequest.Create(resDir + rs + "/" + s).GetResponse();
-                            if (res.LastModified.CompareTo(File.GetLastWriteTimeUtc(rs + "\\" + s)) > 0)
+                            if (res.LastModified.CompareTo(File.GetLastWriteTimeUtc(Path.Combine(rs, s))) > 0)
                                 download = true;
                         }
                         catch
@@ -258,7 +258,7 @@ namespace galvovia
                     {
                         try
                         {
-                            web.DownloadFile(resDir + rs + "/" + s, rs + "\\" + s);
+                            web.DownloadFile(resDir + rs + "/" + s, Path.Combine(rs, s));
                         }
                         catch
                         {
@@ -306,7 +306,7 @@ namespace galvovia
         {
             try
             {
-                string root = Path.GetFullPath(dir + "\\");
+                string root = Path.GetFullPath(dir + Path.DirectorySeparatorChar);
                 string full = Path.GetFullPath(path);
                 return full.Length > root.Length && full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }

@@ -61,7 +61,7 @@ namespace galvovia
 			{
 				// Any failure, such as a missing file or bad image, returns null and callers must
 				// handle that.
-				return new System.Drawing.Bitmap(logoDir + @"\" + icao + ".png");
+				return new System.Drawing.Bitmap(System.IO.Path.Combine(logoDir, icao + ".png"));
 			}
 			catch
 			{
@@ -74,16 +74,17 @@ namespace galvovia
 			SoundPlayer sp = new SoundPlayer();
 			switch (type)
 			{
-				case 0: sp.SoundLocation = soundDir + @"\sign.wav"; break;
-				case 1: sp.SoundLocation = soundDir + @"\ok.wav"; break;
-				case 2: sp.SoundLocation = soundDir + @"\no.wav"; break;
-				case 3: sp.SoundLocation = soundDir + @"\warn.wav"; break;
-				default: sp.SoundLocation = soundDir + @"\sign.wav"; break;
+				case 0: sp.SoundLocation = System.IO.Path.Combine(soundDir, "sign.wav"); break;
+				case 1: sp.SoundLocation = System.IO.Path.Combine(soundDir, "ok.wav"); break;
+				case 2: sp.SoundLocation = System.IO.Path.Combine(soundDir, "no.wav"); break;
+				case 3: sp.SoundLocation = System.IO.Path.Combine(soundDir, "warn.wav"); break;
+				default: sp.SoundLocation = System.IO.Path.Combine(soundDir, "sign.wav"); break;
 			}
 			// Playback errors such as a missing wav are swallowed so an alert never stops the
 			// agent.
 			try
 			{
+				sp.Load();
 				sp.Play();
 			}
 			catch { };

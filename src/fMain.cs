@@ -663,7 +663,7 @@ namespace galvovia
 			if (!fsok) Log(fs.msg, 2, true);
 			//
 			craft = new Craft();
-			html = new HTML("https://fdr.example/core/",opt.user,opt.pass);
+			html = new HTML(opt.url,opt.user,opt.pass);
 			htok = html.ok;
 			if (htok) html.loadRes(); else Log(html.msg, 2, true);
 			setTray();
@@ -847,7 +847,7 @@ namespace galvovia
 			}
 			else
 			{
-				iStatus.Height = 20;
+				iStatus.Height = 22;	// Mono draws no text in 20: the font's line fills it exactly
 				iStatus.Text = Msg;
 			}
 			tray.Text = Msg;
@@ -1069,7 +1069,7 @@ namespace galvovia
 			opt.warn = chWarn.Checked;
 			opt.saveCfg();
 			//
-			html.Reconnect("https://fdr.example/core/", opt.user, opt.pass);
+			html.Reconnect(opt.url, opt.user, opt.pass);
 			if (!html.ok)
 				Log(html.msg, 2);
 			else

@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using galvovia.Stubs;
+using Xunit;
+
+namespace galvovia.Tests
+{
+	public class AirlineTests : IDisposable
+	{
+		readonly AirlineServer server;
+		readonly string url, data;
+
+		public AirlineTests()
+		{
+			data = Path.Combine(Sim.Enter(), "server");
+			Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "airline"), data);
+			url = Airline.Start(data, out server);
+		}
+
+		public void Dispose()
+		{
+			server.Stop();
+		}
+
+		static void Copy(string from, string to)
+		{
+			foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+				Directory.CreateDirectory(dir.Replace(from, to));
+			Directory.CreateDirectory(to);
+			foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+				File.Copy(file, file.Replace(from, to));
+		}
+
+		void Book(string pilot)
+		{
+			File.AppendAllText(Path.Combine(data, "airline.txt"), pilot + "\n");
+		}
+
+		[Fact]
+		public void LogInGivesAKeyOrSaysWhyNot()
+		{
+			var html = new HTML(url, "pilot@mail.example", "secret");
+			Assert.True(html.ok);
+			Assert.Matches("^[0-9a-f]{32}$", html.msg);
+			html.Reconnect(url, "pilot@mail.example", "wrong");
+			Assert.False(html.ok);
+			Assert.Equal("No authorization", html.msg);
+			Book("minver 101");
+			html.Reconnect(url, "pilot@mail.example", "secret");
+			Assert.Equal("Incompatible Calvavik FDR version", html.msg);
+			server.Stop();
+			html.Reconnect(url, "pilot@mail.example", "secret");
+			Assert.False(html.ok);
+			Assert.NotEqual("", html.msg);
+		}
+
+		[Fact]
+		public void RecordForABookedFlightSetsTheFlight()
+		{
+			var html = new HTML(url, "pilot@mail.example", "secret");
+			var craft = new Craft { lat = 63.985, lng = -22.6056 };
+			Assert.True(html.Send(craft.stSend()));
+			Assert.True(html.online && html.fly && !html.ato);
+			Assert.Equal(new[] { "B735", "TF-CVA", "CVK101", "BIKF", "EGLL", "CVK", "4711" },
+				new[] { html.craft, html.board, html.rtsign, html.dep, html.dest, html.vac, html.flyid });
+			string[] log = File.ReadAllLines(Path.Combine(data, "pireps.log"));
+			Assert.StartsWith("pilot@mail.example|0|", log.Single());
+			Assert.Contains("|63.985|-22.6056|", log[0]);
+
+			Book("pilot pilot@mail.example secret at B735 TF-CVA CVK101 BIKF EGLL CVK 1");
+			Assert.True(html.Send(craft.stSend()));
+			Assert.True(html.ato && html.fly);
+			Assert.Equal(1, html.fail);
+
+			html.Reconnect(url, "spare@mail.example", "secret");
+			Assert.True(html.Send(craft.stSend()));
+			Assert.False(html.online || html.fly);
+		}
+
+		[Fact]
+		public void TtxFromTheServerLoads()
+		{
+			var html = new HTML(url, "pilot@mail.example", "secret");
+			var ttx = new TTX();
+			Assert.True(ttx.Init(html.getTTX("B735")));
+			Assert.True(ttx.overFlaps(2044, 231));
+			Assert.Equal("", html.getTTX("A388"));
+		}
+
+		[Fact]
+		public void ResourcesLandInTheirFoldersAndNamesLeavingThemAreSkipped()
+		{
+			File.AppendAllText(Path.Combine(data, "agent", "list.txt"), "../evil.wav\n");
+			File.Copy(Path.Combine(data, "agent", "sound", "ok.wav"), Path.Combine(data, "agent", "evil.wav"));
+			Directory.CreateDirectory("logo");
+			Directory.CreateDirectory("sound");
+			new HTML(url, "pilot@mail.example", "secret").loadRes();
+			Assert.True(File.Exists(Path.Combine("logo", "cvk.png")));
+			Assert.Equal(new[] { "no.wav", "ok.wav", "sign.wav", "warn.wav" }, Directory.GetFiles("sound").Select(Path.GetFileName).OrderBy(f => f));
+			Assert.False(File.Exists("evil.wav"));
+			Assert.False(File.Exists("list.txt"));
+			Assert.NotNull(cmn.Logo("cvk"));
+		}
+	}
+
+	static class Airline
+	{
+		public static string Start(string folder, out AirlineServer server)
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			server = new AirlineServer(folder);
+			server.Start(port);
+			new Thread(server.Serve) { IsBackground = true }.Start();
+			return "http://127.0.0.1:" + port;
+		}
+	}
+}
