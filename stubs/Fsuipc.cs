@@ -1,7 +1,8 @@
 // Stand-in for the flight simulator's FSUIPC link (the simulator can't be had here).
 // The simulator is the file fsuipc.txt in the working folder: one offset a line, "hex offset,
 // size in bytes, value" ("0366 2 1"), a value with a decimal point being an 8-byte double;
-// '#' starts a comment. Every FSUIPC_Process reloads it, so editing it moves the flight on.
+// '#' starts a comment. Every FSUIPC_Process reloads it, so editing it moves the flight on;
+// removing it ends the link.
 // Writes are printed on standard output: the text at 0x3300 as the simulator's message.
 using System;
 using System.Collections.Generic;
@@ -70,6 +71,11 @@ namespace galvovia
 		{
 			if (!linked) {
 				result = FSUIPC_ERR_NOTOPEN;
+				return false;
+			}
+			if (!File.Exists(simFile)) {        // the simulator has gone
+				linked = false;
+				result = FSUIPC_ERR_NOFS;
 				return false;
 			}
 			Load();

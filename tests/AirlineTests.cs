@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using galvovia.Stubs;
 using Xunit;
 
@@ -16,28 +18,12 @@ namespace galvovia.Tests
 
 		public AirlineTests()
 		{
-			data = Path.Combine(Sim.Enter(), "server");
-			Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "airline"), data);
-			url = Airline.Start(data, out server);
+			url = Airline.Start(data = Path.Combine(Sim.Enter(), "server"), out server);
 		}
 
 		public void Dispose()
 		{
 			server.Stop();
-		}
-
-		static void Copy(string from, string to)
-		{
-			foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
-				Directory.CreateDirectory(dir.Replace(from, to));
-			Directory.CreateDirectory(to);
-			foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-				File.Copy(file, file.Replace(from, to));
-		}
-
-		void Book(string pilot)
-		{
-			File.AppendAllText(Path.Combine(data, "airline.txt"), pilot + "\n");
 		}
 
 		[Fact]
@@ -49,7 +35,7 @@ namespace galvovia.Tests
 			html.Reconnect(url, "pilot@mail.example", "wrong");
 			Assert.False(html.ok);
 			Assert.Equal("No authorization", html.msg);
-			Book("minver 101");
+			Airline.Book(data, "minver 101");
 			html.Reconnect(url, "pilot@mail.example", "secret");
 			Assert.Equal("Incompatible Calvavik FDR version", html.msg);
 			server.Stop();
@@ -71,7 +57,7 @@ namespace galvovia.Tests
 			Assert.StartsWith("pilot@mail.example|0|", log.Single());
 			Assert.Contains("|63.985|-22.6056|", log[0]);
 
-			Book("pilot pilot@mail.example secret at B735 TF-CVA CVK101 BIKF EGLL CVK 1");
+			Airline.Book(data, "pilot pilot@mail.example secret at B735 TF-CVA CVK101 BIKF EGLL CVK 1");
 			Assert.True(html.Send(craft.stSend()));
 			Assert.True(html.ato && html.fly);
 			Assert.Equal(1, html.fail);
@@ -105,12 +91,40 @@ namespace galvovia.Tests
 			Assert.False(File.Exists("list.txt"));
 			Assert.NotNull(cmn.Logo("cvk"));
 		}
+
+		[Fact]
+		public void NewerVersionIsOfferedAndYesReplacesTheProgram()
+		{
+			File.WriteAllText("calvavik.exe", "old build");
+			File.WriteAllText(Path.Combine(data, "agent", "calvavik.exe"), "new build");
+			File.WriteAllText(Path.Combine(data, "agent", "list.txt"), "name=calvavik.exe\nver=1.0.1\n");
+			var asked = new List<string>();
+			var timer = new System.Windows.Forms.Timer { Interval = 300 };
+			timer.Tick += (s, e) => {
+				foreach (var box in Application.OpenForms.Cast<Form>().ToArray()) {
+					asked.Add(box.Text);
+					box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes" || b.Text == "OK").PerformClick();
+				}
+			};
+			timer.Start();
+			new HTML(url, "pilot@mail.example", "secret").loadRes();
+			timer.Stop();
+			Assert.Equal(new[] { "Update", "Update" }, asked);
+			Assert.Equal("new build", File.ReadAllText("calvavik.exe"));
+			Assert.Equal("old build", File.ReadAllText("calvavik.exe.1.0.0"));
+		}
 	}
 
+	// The airline server stand-in on a free port, serving a copy of the shipped example data.
 	static class Airline
 	{
 		public static string Start(string folder, out AirlineServer server)
 		{
+			string from = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "airline");
+			foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+				Directory.CreateDirectory(dir.Replace(from, folder));
+			foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+				File.Copy(file, file.Replace(from, folder));
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -119,6 +133,11 @@ namespace galvovia.Tests
 			server.Start(port);
 			new Thread(server.Serve) { IsBackground = true }.Start();
 			return "http://127.0.0.1:" + port;
+		}
+
+		public static void Book(string folder, string line)
+		{
+			File.AppendAllText(Path.Combine(folder, "airline.txt"), line + "\n");
 		}
 	}
 }

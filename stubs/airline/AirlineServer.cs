@@ -119,7 +119,7 @@ namespace galvovia.Stubs
 			if (form.ContainsKey("pirep")) {
 				File.AppendAllText(Path.Combine(folder, "pireps.log"), mail + "|" + form["pirep"] + Environment.NewLine);
 				string[] booking = pilots.ContainsKey(mail) ? pilots[mail].Skip(1).ToArray() : new string[0];
-				return booking.Length == 8 ? string.Join("|", booking) : "nofp";
+				return booking.Length > 0 ? string.Join("|", booking) : "nofp";
 			}
 			return "";
 		}
