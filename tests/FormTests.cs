@@ -50,7 +50,7 @@ namespace galvovia.Tests
 
 		string[] Messages()
 		{
-			return output.ToString().Split('\n').Where(l => l.StartsWith("FS message")).Select(l => l.Substring(l.IndexOf(": ") + 2).Trim()).ToArray();
+			return output.ToString().Split('\n').Where(l => l.StartsWith("FS message")).Select(l => l.Trim().Split(new[] { ": " }, 3, StringSplitOptions.None)[2]).ToArray();
 		}
 
 		[Fact]
@@ -74,8 +74,8 @@ namespace galvovia.Tests
 			Sim.Set();
 			Call("timerRead_Tick");
 
-			Assert.Equal(new[] { "Soyuz FDR: Flight is registered!", "Soyuz FDR: Engine On", "Soyuz FDR: Airborne", "Soyuz FDR: High vertical speed",
-				"Soyuz FDR: Touchdown Vs = 299 fpm", "Soyuz FDR: Engine Off" }, Messages());
+			Assert.Equal(new[] { "Flight is registered!", "Engine On", "Airborne", "High vertical speed",
+				"Touchdown Vs = 299 fpm", "Engine Off" }, Messages());
 			Assert.Equal("Touchdown Vs = 299 fpm", Field<Label>("iTouch").Text);
 			Assert.Equal("B735", Field<Label>("iCraft").Text);
 			Assert.Equal("BIKF-EGLL", Field<Label>("iFromTo").Text);
@@ -99,7 +99,7 @@ namespace galvovia.Tests
 			Call("timerRead_Tick");
 			Call("timerSend_Tick");
 			Call("timerRead_Tick");
-			Assert.Equal(new[] { "Soyuz FDR: WARNING! not registered" }, Messages());
+			Assert.Equal(new[] { "WARNING! not registered" }, Messages());
 		}
 
 		[Fact]
@@ -137,6 +137,7 @@ namespace galvovia.Tests
 			Call("mnShow_Click");
 			form.stPass.Text = "wrong";
 			form.chWarn.Checked = false;
+			Assert.Contains("warn: off", File.ReadAllText("calvavik.ini"));    // saved at once
 			Call("btOk_Click");
 			Assert.Equal(FormWindowState.Minimized, form.WindowState);
 			Assert.Contains("pass: wrong", File.ReadAllText("calvavik.ini"));
