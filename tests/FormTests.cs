@@ -128,6 +128,7 @@ namespace galvovia.Tests
 			Assert.Equal(FormWindowState.Normal, form.WindowState);
 			Call("fMain_KeyPress", new KeyPressEventArgs((char)27));
 			Assert.Equal(FormWindowState.Minimized, form.WindowState);
+			Assert.True(form.ShowInTaskbar);                                    // Mono would re-create the window empty
 			Call("mnShow_Click");
 			var close = new FormClosingEventArgs(CloseReason.UserClosing, false);
 			Call("NoClose", close);
