@@ -241,7 +241,7 @@ namespace galvovia
                         try
                         {
                             res = (HttpWebResponse)WebRequest.Create(resDir + rs + "/" + s).GetResponse();
-                            if (res.LastModified.CompareTo(File.GetLastWriteTimeUtc(Path.Combine(rs, s))) > 0)
+                            if (res.LastModified.ToUniversalTime().CompareTo(File.GetLastWriteTimeUtc(Path.Combine(rs, s))) > 0)
                                 download = true;
                         }
                         catch

@@ -629,6 +629,8 @@ namespace galvovia
 		{
 			InitializeComponent();
 			FormClosing += new FormClosingEventHandler(this.NoClose);
+			// The tray icon goes before the program ends: left to the finalizer, Mono hangs or crashes.
+			Application.ApplicationExit += delegate { tray.Dispose(); };
 			iCraft.Text = "";
 			Text = string.Format("{0} v.{1}", "Calvavik Flight Data Recorder", cmn.sver);
 			tray.Text = "Calvavik FDR";
@@ -648,6 +650,9 @@ namespace galvovia
 		private void fMain_Load(object sender, EventArgs e)
 		{
 			WindowState = FormWindowState.Minimized;
+			// Mono ignores the state until the window is on the screen, so it is set again once the
+			// loop runs; loadRes waits for the loop too, as an update's Application.Exit needs it.
+			BeginInvoke((MethodInvoker)delegate { WindowState = FormWindowState.Minimized; });
 			ShowInTaskbar = false;
 			tray.Visible = true;
 			//
@@ -665,7 +670,7 @@ namespace galvovia
 			craft = new Craft();
 			html = new HTML(opt.url,opt.user,opt.pass);
 			htok = html.ok;
-			if (htok) html.loadRes(); else Log(html.msg, 2, true);
+			if (htok) BeginInvoke((MethodInvoker)html.loadRes); else Log(html.msg, 2, true);
 			setTray();
 
 			timerRead.Interval = 10000;

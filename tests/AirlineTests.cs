@@ -93,6 +93,30 @@ namespace galvovia.Tests
 		}
 
 		[Fact]
+		public void LogoComesAgainOnlyWhenTheServersCopyIsNewerWhateverTheTimeZone()
+		{
+			string local = Path.Combine("logo", "cvk.png"), served = Path.Combine(data, "agent", "logo", "cvk.png");
+			Directory.CreateDirectory("logo");
+			Directory.CreateDirectory("sound");
+			File.WriteAllText(local, "local");
+			void LoadIn(string zone)
+			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+				new HTML(url, "pilot@mail.example", "secret").loadRes();
+				Environment.SetEnvironmentVariable("TZ", null);
+				TimeZoneInfo.ClearCachedData();
+			}
+			File.SetLastWriteTimeUtc(local, DateTime.UtcNow.AddMinutes(-20));
+			File.SetLastWriteTimeUtc(served, DateTime.UtcNow.AddMinutes(-40));
+			LoadIn("Asia/Tokyo");
+			Assert.Equal("local", File.ReadAllText(local));                     // an older copy stays east of UTC
+			File.SetLastWriteTimeUtc(served, DateTime.UtcNow);
+			LoadIn("America/New_York");
+			Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(local));  // a newer one comes west of UTC
+		}
+
+		[Fact]
 		public void NewerVersionIsOfferedAndYesReplacesTheProgram()
 		{
 			File.WriteAllText("calvavik.exe", "old build");

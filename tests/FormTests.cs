@@ -27,7 +27,11 @@ namespace galvovia.Tests
 			File.WriteAllText("calvavik.ini", "user: pilot@mail.example\npass: secret\nsound: off\nwarn: on\nurl: " + url + "\n");
 			Console.SetOut(output);
 			form = new fMain();
+			IntPtr handle = form.Handle;                                        // the start's calls are queued on it
 			Call("fMain_Load");
+			bool started = false;                                               // the queued calls run in order, then this one
+			form.BeginInvoke((MethodInvoker)delegate { started = true; });
+			while (!started) Application.DoEvents();
 		}
 
 		public void Dispose()
@@ -105,6 +109,7 @@ namespace galvovia.Tests
 		[Fact]
 		public void DebugShowsTheListAndWritesErrLog()
 		{
+			Call("mnShow_Click");                                               // Debug from the window's own menu
 			Call("mnDebug_Click");
 			Assert.True(cmn.Debug);
 			Assert.Equal(290 + 278, form.Height);
