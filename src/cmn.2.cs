@@ -75,7 +75,7 @@ namespace galvovia
             string res = String.Empty;
             try
             {
-                res = "ver=" + cmn.ver + "&mail=" + user + "&pwd=" + pass;
+                res = "ver=" + cmn.ver + "&mail=" + Uri.EscapeDataString(user) + "&pwd=" + Uri.EscapeDataString(pass);
                 web.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                 msg = Encoding.ASCII.GetString(web.UploadData(php, "POST", Encoding.ASCII.GetBytes(res)));
                 if (msg == "ver")
@@ -97,7 +97,7 @@ namespace galvovia
                 msg = ex.Message;
 	        }            
             if (!ok)
-                cmn.errLog(msg + ": " + res.Replace("&pwd=" + pass, "&pwd=***"));
+                cmn.errLog(msg + ": " + res.Replace("&pwd=" + Uri.EscapeDataString(pass), "&pwd=***"));
             return ok;
         }
 
@@ -124,7 +124,7 @@ namespace galvovia
                 else
                     ok = true;
                 
-                if (msg != "off" && msg != "nofp")
+                if (ok && msg != "off" && msg != "nofp")
                 {
                     online = true;
                     short i = 0;
@@ -188,16 +188,16 @@ namespace galvovia
 
             string srv_list = "list.txt";
             string rs = String.Empty;
-            string newApp = cmn.vaApp;
+            string newApp = cmn.vaApp + ".exe";
 
             HttpWebResponse res = null;
             try
             {
                 web.DownloadFile(resDir + srv_list, srv_list);
                 string[] content = File.ReadAllLines(srv_list, Encoding.UTF8);
-                foreach (string s in content)
+                foreach (string line in content)
                 {
-                    s.Trim();
+                    string s = line.Trim();
                     if (s == "") continue;
 
                     if (s.StartsWith("name="))
@@ -207,7 +207,7 @@ namespace galvovia
                     else if (s.StartsWith("ver="))
                     {
                         string ver = s.Substring(4);
-                        ver.Trim();
+                        ver = ver.Trim();
                         string[] v = ver.Split('.');
                         if (Convert.ToInt32(v[0]) > cmn.Ver.Major
                             || (Convert.ToInt32(v[0]) == cmn.Ver.Major && (Convert.ToInt32(v[1]) > cmn.Ver.Minor

@@ -35,6 +35,9 @@ namespace galvovia.Tests
 			html.Reconnect(url, "pilot@mail.example", "wrong");
 			Assert.False(html.ok);
 			Assert.Equal("No authorization", html.msg);
+			Airline.Book(data, "pilot spare+1@mail.example s&c+1%x");
+			html.Reconnect(url, "spare+1@mail.example", "s&c+1%x");
+			Assert.True(html.ok);
 			Airline.Book(data, "minver 101");
 			html.Reconnect(url, "pilot@mail.example", "secret");
 			Assert.Equal("Incompatible Calvavik FDR version", html.msg);
@@ -121,7 +124,7 @@ namespace galvovia.Tests
 		{
 			File.WriteAllText("calvavik.exe", "old build");
 			File.WriteAllText(Path.Combine(data, "agent", "calvavik.exe"), "new build");
-			File.WriteAllText(Path.Combine(data, "agent", "list.txt"), "name=calvavik.exe\nver=1.0.1\n");
+			File.WriteAllText(Path.Combine(data, "agent", "list.txt"), "ver=1.0.1\n");
 			var asked = new List<string>();
 			var timer = new System.Windows.Forms.Timer { Interval = 300 };
 			timer.Tick += (s, e) => {
