@@ -266,7 +266,8 @@ namespace galvovia
 
 			// While paused, the method returns before any other value is read, so craft keeps its
 			// previous state. Only once alarmTimerate reports an alarm is the pause recorded as a
-			// time-rate condition and processing continues.
+			// time-rate condition and processing continues. Unpaused, the time-rate check below keeps
+			// or clears the flag and its timer.
 			if(craft.pause){
 				alarmTimerate.set();
 				if(!alarmTimerate.alarm){
@@ -279,9 +280,6 @@ namespace galvovia
 				alarmTimerate.clear();
 
 				craft.pause=false;
-			}else{
-				craft.timerate=false;
-				alarmTimerate.clear();
 			}
 
 			//Altitude/Elev

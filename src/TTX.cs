@@ -76,6 +76,13 @@ namespace galvovia
 				flap1v = Convert.ToInt32(f1v);
 				if (f2 != "0" && f2v != "0")
 					flap2v = Convert.ToInt32(f2v);
+				// A notch that is not found is never reached; a count names its notches by number.
+				flap1 = flap2 = int.MaxValue;
+				if (nFlaps == 1) {
+					flap1 = Convert.ToInt32(f1) * kFlaps;
+					if (flap2v != 0)
+						flap2 = Convert.ToInt32(f2) * kFlaps;
+				}
 				for (int i = 1; i < nFlaps; i++) {
 					if (Flaps[i] == f1)
 						flap1 = i * kFlaps;

@@ -255,8 +255,7 @@ namespace galvovia
 		{
 			get
 			{
-				// Armed only after set() has run since the last clear(); a fresh DParam holds
-				// DateTime.MinValue, so alarm reads true until clear() is called.
+				// Armed only after set() has run since the last clear(); a fresh DParam starts cleared.
 				return time.CompareTo(DateTime.UtcNow) <= 0;
 			}
 		}
@@ -264,6 +263,7 @@ namespace galvovia
 		public DParam(int d)
 		{
 			delay = d;
+			time = DateTime.MaxValue;
 		}
 
 		public void set()
