@@ -18,6 +18,7 @@ namespace galvovia
 				return;
 			string[] lines = File.ReadAllLines(cfg);
 			sound = false;
+			warn = false;
 			foreach (string l in lines) {
 				if (l.StartsWith("user:"))
 					user = l.Substring(5).Trim();

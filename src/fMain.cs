@@ -705,7 +705,9 @@ namespace galvovia
 
 		private void fMain_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			fs.Close();
+			// Runs before NoClose: the link closes only when the program really ends.
+			if (e.CloseReason == CloseReason.WindowsShutDown || e.CloseReason == CloseReason.ApplicationExitCall)
+				fs.Close();
 		}
 
 		/// <summary>
