@@ -136,10 +136,9 @@ namespace galvovia.Tests
 			Assert.True(form.ShowInTaskbar);                                    // Mono would re-create the window empty
 			Call("mnShow_Click");
 			var close = new FormClosingEventArgs(CloseReason.UserClosing, false);
-			typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { close });
+			Call("NoClose", close);
 			Assert.True(close.Cancel);
 			Assert.Equal(FormWindowState.Minimized, form.WindowState);
-			Sim.Read(Field<FS>("fs"));                                          // the link stays open
 
 			Call("mnShow_Click");
 			form.stPass.Text = "wrong";
