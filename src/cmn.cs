@@ -263,7 +263,7 @@ namespace galvovia
 		public DParam(int d)
 		{
 			delay = d;
-			time = DateTime.MaxValue;
+			clear();
 		}
 
 		public void set()
