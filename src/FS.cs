@@ -33,14 +33,14 @@ namespace galvovia
 		//アラーム判定用タイマー
 		DParam alarmFlaps = new DParam(5);
 		DParam alarmGear = new DParam(5);
-		DParam alarmGearUp = new DParam(2);
-		DParam alarmGearDown = new DParam(2);
-		DParam alarmSpeed = new DParam(5);
-		DParam alarmBank = new DParam(3);
-		DParam alarmTimerate = new DParam(300);
-		DParam alarmDescend = new DParam(3);
-		DParam alarmSlip = new DParam(3);
-		DParam alarmSpoiler = new DParam(2);
+		DParam alarmGearUp = new DParam(cmn.delGear);
+		DParam alarmGearDown = new DParam(cmn.delGear);
+		DParam alarmSpeed = new DParam(cmn.delSpeed);
+		DParam alarmBank = new DParam(cmn.delBank);
+		DParam alarmTimerate = new DParam(cmn.delTimerate);
+		DParam alarmDescend = new DParam(cmn.delDescend);
+		DParam alarmSlip = new DParam(cmn.delSlip);
+		DParam alarmSpoiler = new DParam(cmn.delSpoiler);
 
 		const int minPitchAlt=30;
 
@@ -608,7 +608,7 @@ namespace galvovia
 			fs.FSUIPC_Get(ref tAoA,ref S16);
 			// A stall counts only when the stall flag is set and the angle value lies within
 			// ±6000.
-			aoa = (S16 <= AOA_STALL_MARGIN && S16 >= -6000);
+			aoa = (S16 <= AOA_STALL_MARGIN && S16 >= -AOA_STALL_MARGIN);
 			if(U8==1 && aoa ){
 				if(craft.stall==false){
 					alarm=true;

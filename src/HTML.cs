@@ -58,8 +58,8 @@ namespace galvovia
             pass = Pass;
             if (Url != "")
             {
-                php = Url + "/agent3.php";
-                resDir = Url + "/agent/";
+                php = Url + "/" + cmn.php;
+                resDir = Url + "/" + cmn.resDir + "/";
                 Connect();
             }
             else
@@ -218,13 +218,13 @@ namespace galvovia
 
                     if (s == "[logo]")
                     {
-                        rs = "logo";
+                        rs = cmn.logoDir;
                         continue;
                     }
 
                     if (s == "[sound]")
                     {
-                        rs = "sound";
+                        rs = cmn.soundDir;
                         continue;
                     }
 
@@ -236,7 +236,7 @@ namespace galvovia
                     {
                         download = true;
                     }
-                    else if (rs == "logo") // compare time stamp
+                    else if (rs == cmn.logoDir) // compare time stamp
                     {
                         try
                         {

@@ -65,7 +65,7 @@ namespace galvovia
 		private bool fly;	// =true register online flight
 		private bool doSend;	// =true new record
 		private bool doNote = false;
-		private DParam alarmLand = new DParam(2);
+		private DParam alarmLand = new DParam(cmn.delLand);
 		private bool ground = true;
 		private int FormHeight = 290;
 		private bool result;
@@ -632,15 +632,15 @@ namespace galvovia
 			// The tray icon goes before the program ends: left to the finalizer, Mono hangs or crashes.
 			Application.ApplicationExit += delegate { tray.Dispose(); };
 			iCraft.Text = "";
-			Text = string.Format("{0} v.{1}", "Calvavik Flight Data Recorder", cmn.sver);
-			tray.Text = "Calvavik FDR";
+			Text = string.Format("{0} v.{1}", cmn.vaTitle, cmn.sver);
+			tray.Text = cmn.vaAgent;
 			Height = FormHeight;
 			imgLogo.Image = cmn.vaTop;
 			tbLayout.Hide();
 			iTouch.Hide();
 			lstMsg.Hide();
-			if (!Directory.Exists("logo")) Directory.CreateDirectory("logo");
-			if (!Directory.Exists("sound")) Directory.CreateDirectory("sound");
+			if (!Directory.Exists(cmn.logoDir)) Directory.CreateDirectory(cmn.logoDir);
+			if (!Directory.Exists(cmn.soundDir)) Directory.CreateDirectory(cmn.soundDir);
 		}
 
 		/// <summary>
@@ -673,11 +673,11 @@ namespace galvovia
 			if (htok) BeginInvoke((MethodInvoker)html.loadRes); else Log(html.msg, 2, true);
 			setTray();
 
-			timerRead.Interval = 10000;
+			timerRead.Interval = cmn.tReadNo;
 			timerRead.Start();
-			timerNote.Interval = 120000;
+			timerNote.Interval = cmn.tNote * 1000;
 			timerNote.Start();
-			timerSend.Interval = 30000;
+			timerSend.Interval = cmn.tSend * 1000;
 		}
 
 		/// <summary>
@@ -883,7 +883,7 @@ namespace galvovia
 					{
 						// While paused the method returns early, so nothing is sent and engine,
 						// online and tray state keep their last values until the pause ends.
-						timerRead.Interval = 1000;
+						timerRead.Interval = cmn.tReadIdle;
 						timerRead.Start();
 						return;
 					}
@@ -1009,16 +1009,16 @@ namespace galvovia
 							}
 						}
 						// On approach the send period drops from 30 s to 10 s.
-						timerSend.Interval = craft.approach ? 10000 : 30000;
+						timerSend.Interval = (craft.approach ? cmn.tSendApp : cmn.tSend) * 1000;
 					}
 					else result = true;
 				}
 				else Msg = fs.msg;
-				timerRead.Interval = (craft.engine>0) ? 250 : 1000; // msec
+				timerRead.Interval = (craft.engine>0) ? cmn.tRead : cmn.tReadIdle; // msec
 			}
 			else
 			{
-				timerRead.Interval = 10000; // 10 sec
+				timerRead.Interval = cmn.tReadNo; // 10 sec
 				Msg = fs.msg;
 			}
 			// info in log window
