@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 
 namespace galvovia
 {
@@ -248,15 +247,14 @@ namespace galvovia
 
 			//Latitude/Longitude
 			fs.FSUIPC_Get(ref tLat,ref S64);
-			craft.lat = (double)S64 * kLat;	// North positive
+			craft.lat = S64 * kLat;	// North positive
 			fs.FSUIPC_Get(ref tLng,ref S64);
-			craft.lng = (double)S64 * kLng;
+			craft.lng = S64 * kLng;
 
 			//Pause
-			craft.pause=false; //pause:true
 			fs.FSUIPC_Get(ref tPause,ref S16);
 
-			craft.pause = (S16 != 0 ? true : false);
+			craft.pause = S16 != 0;
 
 			// A position of exactly zero latitude and longitude is handled like a pause, so no
 			// state is updated.
@@ -284,9 +282,9 @@ namespace galvovia
 
 			//Altitude/Elev
 			fs.FSUIPC_Get(ref tAlt,ref S64);
-			craft.alt = (int)((double)S64 * kAlt);
+			craft.alt = (int)(S64 * kAlt);
 			fs.FSUIPC_Get(ref tElev,ref S32);
-			craft.elev = (int)((double)S32 * kElev);
+			craft.elev = (int)(S32 * kElev);
 			craft.rAlt= craft.alt-craft.elev;
 
 			// Above 500 the landing maxima are reset, so maxtouch and maxgf only cover the latest
@@ -300,7 +298,7 @@ namespace galvovia
 			fs.FSUIPC_Get(ref tIAS,ref S32);
 			craft.ias = S32/128;
 			fs.FSUIPC_Get(ref tGS,ref S32);
-			craft.gs = (int)((double)S32 * kGS);
+			craft.gs = (int)(S32 * kGS);
 
 			//Heading
 			fs.FSUIPC_Get(ref tHead,ref S32);
@@ -313,7 +311,7 @@ namespace galvovia
 
 			//Vs
 			fs.FSUIPC_Get(ref tVS,ref S32);
-			craft.vs = (int)((double)S32 * kVS);
+			craft.vs = (int)(S32 * kVS);
 
 			//ディセント中
 			if(craft.rAlt < 2000 && craft.ttx.overDescend(craft.vs, craft.rAlt) ){
@@ -331,7 +329,7 @@ namespace galvovia
 
 			//ランディング中
 			fs.FSUIPC_Get(ref tTouchVS,ref S32);
-			int vs=(int)Math.Abs((double)S32 * kVS);
+			int vs=(int)Math.Abs(S32 * kVS);
 			double gf;
 			if(craft.ver==10){
 				fs.FSUIPC_Get(ref tG,ref S16);
@@ -479,8 +477,7 @@ namespace galvovia
 					}
 					for(i=0; i<S32; i++){
 						fs.FSUIPC_Get(ref tPay[i],8, ref FLT64);
-						double dd=BitConverter.ToDouble(FLT64, 0);
-						l+=(long)dd;
+						l+=(long)BitConverter.ToDouble(FLT64, 0);
 					}
 				}
 				craft.pay=l;
@@ -506,7 +503,7 @@ namespace galvovia
 			//Gears----------------------
 			bool gear;
 			fs.FSUIPC_Get(ref tGearLever,ref S32);
-			gear = (S32!=0 ? true : false);
+			gear = S32!=0;
 
 			// For version 10 a two-of-three vote on the gear positions overrides the lever. Mixed
 			// positions keep the lever value.
@@ -635,7 +632,7 @@ namespace galvovia
 			fs.FSUIPC_Get(ref tWind,ref S16);
 			s+= S16.ToString("00:");
 			fs.FSUIPC_Get(ref tWindDir,ref S16);
-			tWindDir = (int)((double)S16 * kMagVar);
+			tWindDir = (int)(S16 * kMagVar);
 			tWindDir = (tWindDir + 360) % 360;
 			s+= tWindDir.ToString("000:");
 			fs.FSUIPC_Get(ref tVis,ref S16);
@@ -705,24 +702,21 @@ namespace galvovia
 			d = BitConverter.ToDouble(FLT64, 0);
 			// A negative first throttle lever value marks reverse, and it also gives the
 			// percentage for types other than 0 and 1.
-			craft.reverse = (d < 0 ? true : false);
+			craft.reverse = d < 0;
 			i=(int)(d*100);
 
 			if(craft.engType=='0'){
 				fs.FSUIPC_Get(ref tMix1,8,ref FLT64);
-				double dm=BitConverter.ToDouble(FLT64, 0);
-				craft.mix1=(int)(dm*100);
+				craft.mix1=(int)(BitConverter.ToDouble(FLT64, 0)*100);
 
 				fs.FSUIPC_Get(ref tProp1, 8, ref FLT64);
-				double dp=BitConverter.ToDouble(FLT64, 0);
-				craft.fpm1=(int)(dp*100);
+				craft.fpm1=(int)(BitConverter.ToDouble(FLT64, 0)*100);
 			}else{
 				craft.mix1=0;
 				if(craft.engType=='1'){
 //	自動ｸﾗｲﾑでのN1モードはDHC8-Q
 					fs.FSUIPC_Get(ref tN1Eng1, 8, ref FLT64);
-					double dN= BitConverter.ToDouble(FLT64, 0);
-					craft.fpm1=(int)dN;
+					craft.fpm1=(int)BitConverter.ToDouble(FLT64, 0);
 				}else{
 					craft.fpm1=i;
 				}

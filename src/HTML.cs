@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Windows.Forms;
 using System.IO;
-using System.IO.Ports;
 using System.Net;
 
 namespace galvovia
@@ -206,8 +205,7 @@ namespace galvovia
                     }
                     else if (s.StartsWith("ver="))
                     {
-                        string ver = s.Substring(4);
-                        ver = ver.Trim();
+                        string ver = s.Substring(4).Trim();
                         string[] v = ver.Split('.');
                         if (Convert.ToInt32(v[0]) > cmn.Ver.Major
                             || (Convert.ToInt32(v[0]) == cmn.Ver.Major && (Convert.ToInt32(v[1]) > cmn.Ver.Minor

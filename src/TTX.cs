@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 
 namespace galvovia
 {
@@ -96,7 +95,7 @@ namespace galvovia
 		{
 			if (nFlaps == 0)
 				return (val * 100 / maxFlap).ToString();
-			int i = (int)Math.Round((double)val / (double)kFlaps);
+			int i = (int)Math.Round((double)val / kFlaps);
 			if (nFlaps == 1)
 				return i.ToString();
 			try {
@@ -131,7 +130,7 @@ namespace galvovia
 
 		public bool overPitch(int pitch)
 		{
-			return (pitchTailStrike > 0 && pitch > pitchTailStrike) ? true : false;
+			return pitchTailStrike > 0 && pitch > pitchTailStrike;
 		}
 
 		public bool overBank(int bank, int rAlt)

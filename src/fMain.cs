@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Collections.Generic;
 
 namespace galvovia
 {
