@@ -45,7 +45,7 @@ namespace galvovia
 
 		//ペイロードは複数オブジェクト
 		const int nPay = 61;
-		int[] shPay = new int[nPay];
+		int[] offPay = new int[nPay];
 		int[] tPay = new int[nPay];
 
 		//単位調整用
@@ -76,7 +76,7 @@ namespace galvovia
 			// Each payload station read uses its own offset, 48 bytes apart, e.g. station 2 starts
 			// at 5120 + 96 = 5216.
 			for(int i=0; i< nPay; i++){
-				shPay[i]= 5120 + 48*i;
+				offPay[i]= 5120 + 48*i;
 			}
 		}
 
@@ -207,7 +207,7 @@ namespace galvovia
 				fs.FSUIPC_Read(0x13FC, 4, ref tPayStat, ref Res);
 
 				for(int i=0; i< nPay; i++){
-					fs.FSUIPC_Read(shPay[i], 8, ref tPay[i],ref Res);
+					fs.FSUIPC_Read(offPay[i], 8, ref tPay[i],ref Res);
 				}
 				fs.FSUIPC_Read(0x1400, 8, ref tPayload, ref Res);
 
@@ -640,16 +640,16 @@ namespace galvovia
 			craft.weather=s;
 
 			//Engine
-			bool bSB;
+			bool propRunning;
 			// For DH8D the engine counts as running when either prop lever is above 4000, whatever
 			// the starter state.
-			bSB= (craft.ttx.icao=="DH8D");
-			if(bSB){
+			propRunning= (craft.ttx.icao=="DH8D");
+			if(propRunning){
 				fs.FSUIPC_Get(ref tPropLever1,ref S16);
 				short p1=S16;
 				fs.FSUIPC_Get(ref tPropLever2,ref S16);
 				int p2=S16;
-				bSB= p1>4000 || p2>4000;
+				propRunning= p1>4000 || p2>4000;
 			}
 			fs.FSUIPC_Get(ref tEngNumber,ref S16);
 			i=S16;
@@ -682,11 +682,11 @@ namespace galvovia
 				}
 			}
 
-			if((e1>0 || (i>1 && e2>0)) || bSB){
+			if((e1>0 || (i>1 && e2>0)) || propRunning){
 				if(craft.engine==0){
 					alarm=true;
 				}
-				craft.engine= bSB ? 1 : e1+e2 ;
+				craft.engine= propRunning ? 1 : e1+e2 ;
 			}else{
 				if(craft.engine>0){
 					alarm=true;

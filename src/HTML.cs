@@ -186,7 +186,7 @@ namespace galvovia
                     return;
 
             string srv_list = "list.txt";
-            string rs = String.Empty;
+            string dir = String.Empty;
             string newApp = cmn.vaApp + ".exe";
 
             HttpWebResponse res = null;
@@ -216,30 +216,30 @@ namespace galvovia
 
                     if (s == "[logo]")
                     {
-                        rs = cmn.logoDir;
+                        dir = cmn.logoDir;
                         continue;
                     }
 
                     if (s == "[sound]")
                     {
-                        rs = cmn.soundDir;
+                        dir = cmn.soundDir;
                         continue;
                     }
 
-                    if (!IsUnder(rs, Path.Combine(rs, s)))
+                    if (!IsUnder(dir, Path.Combine(dir, s)))
                         continue;
 
                     bool download = false;
-                    if (!File.Exists(Path.Combine(rs, s)))
+                    if (!File.Exists(Path.Combine(dir, s)))
                     {
                         download = true;
                     }
-                    else if (rs == cmn.logoDir) // compare time stamp
+                    else if (dir == cmn.logoDir) // compare time stamp
                     {
                         try
                         {
-                            res = (HttpWebResponse)WebRequest.Create(resDir + rs + "/" + s).GetResponse();
-                            if (res.LastModified.ToUniversalTime().CompareTo(File.GetLastWriteTimeUtc(Path.Combine(rs, s))) > 0)
+                            res = (HttpWebResponse)WebRequest.Create(resDir + dir + "/" + s).GetResponse();
+                            if (res.LastModified.ToUniversalTime().CompareTo(File.GetLastWriteTimeUtc(Path.Combine(dir, s))) > 0)
                                 download = true;
                         }
                         catch
@@ -256,7 +256,7 @@ namespace galvovia
                     {
                         try
                         {
-                            web.DownloadFile(resDir + rs + "/" + s, Path.Combine(rs, s));
+                            web.DownloadFile(resDir + dir + "/" + s, Path.Combine(dir, s));
                         }
                         catch
                         {
@@ -279,18 +279,18 @@ namespace galvovia
 
             string oldApp = cmn.vaApp + ".exe";
             string tmpApp = newApp + ".tmp";
-            string msg1 = String.Empty;
+            string renameNote = String.Empty;
             if (newApp != oldApp)
-                msg1 = "New name of Calvavik FDR is " + newApp + " now!\n\n";
+                renameNote = "New name of Calvavik FDR is " + newApp + " now!\n\n";
 
-            if (MessageBox.Show("New version " + ver + " of Calvavik FDR is available.\n" + msg1 + "Do you want to download?", "Update", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes)
+            if (MessageBox.Show("New version " + ver + " of Calvavik FDR is available.\n" + renameNote + "Do you want to download?", "Update", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == System.Windows.Forms.DialogResult.Yes)
             {
                 try
                 {
                     web.DownloadFile(resDir + "/" + newApp, tmpApp);
                     File.Move(oldApp, oldApp + "." + cmn.sver);
                     File.Move(tmpApp, newApp);
-                    MessageBox.Show("Calvavik FDR was updated successfully!\n\n" + msg1 + "Please, restart the application!", "Update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show("Calvavik FDR was updated successfully!\n\n" + renameNote + "Please, restart the application!", "Update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     Application.Exit();
                 }
                 catch
