@@ -714,7 +714,7 @@ namespace galvovia
 		/// </summary>
 		private void Log(string txt, int type = 0, bool force=false)
 		{
-			if (cmn.Debug | force)
+			if (cmn.Debug || force)
 			{
 				lstMsg.Items.Add(new ListViewItem(new string[] { DateTime.Now.ToString("HH:mm "), txt }){ImageIndex=type});
 				// A width of -1 sizes each column to its longest item.
@@ -839,7 +839,7 @@ namespace galvovia
 			}
 			// A connection error or a missing registration gets a taller status label so the
 			// longer text fits. The tooltip is cut to 60 characters plus "...".
-			if (!htok | cntHTML)
+			if (!htok || cntHTML)
 			{
 				iStatus.Height = 36;
 				iStatus.Text = Msg;
